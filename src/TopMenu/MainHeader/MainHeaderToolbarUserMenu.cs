@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
@@ -9,10 +8,8 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
-using Volo.Abp.AspNetCore.Components.Web.MultiTenancy;
 using Volo.Abp.AspNetCore.Components.Web.Security;
 using Volo.Abp.Http.Client;
-using Volo.Abp.Localization;
 using Volo.Abp.LeptonX.Shared.Localization;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.UI.Navigation;
