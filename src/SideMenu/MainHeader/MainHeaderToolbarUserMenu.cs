@@ -9,6 +9,7 @@ using Volo.Abp.UI.Navigation;
 using Volo.Abp.Users;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -21,51 +22,51 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
     /// profile, the user menu entries and logout. Anonymous visitors get a login link. Profile data
     /// is cached in properties and refreshed on configuration changes.
     /// </summary>
-    public class MainHeaderToolbarUserMenu : global::Microsoft.AspNetCore.Components.ComponentBase, global::System.IDisposable
+    public class MainHeaderToolbarUserMenu : ComponentBase, IDisposable
     {
-        [global::Microsoft.AspNetCore.Components.Inject]
-        protected Volo.Abp.UI.Navigation.IMenuManager MenuManager
+        [Inject]
+        protected IMenuManager MenuManager
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
+        [Inject]
         protected ICurrentUser CurrentUser
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
+        [Inject]
         protected ICurrentTenant CurrentTenant
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
-        protected global::Microsoft.AspNetCore.Components.NavigationManager Navigation
+        [Inject]
+        protected NavigationManager Navigation
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
-        protected Volo.Abp.AspNetCore.Components.Web.Security.ApplicationConfigurationChangedService ApplicationConfigurationChangedService
+        [Inject]
+        protected ApplicationConfigurationChangedService ApplicationConfigurationChangedService
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
+        [Inject]
         protected IStringLocalizer<LeptonXResource> L
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
+        [Inject]
         protected IRemoteServiceConfigurationProvider RemoteServiceConfigurationProvider
         {
             get; set;
         }
 
-        [global::Microsoft.AspNetCore.Components.Inject]
+        [Inject]
         protected IJSRuntime JsRuntime
         {
             get; set;
@@ -142,8 +143,8 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
-            __builder.OpenComponent<Microsoft.AspNetCore.Components.Authorization.AuthorizeView>(0);
-            __builder.AddAttribute(1, "Authorized", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.Authorization.AuthenticationState>)((context) => (__builder2) => {
+            __builder.OpenComponent<AuthorizeView>(0);
+            __builder.AddAttribute(1, "Authorized", (RenderFragment<AuthenticationState>)((context) => (__builder2) => {
                 // UserMenu stays null until the first load completes. Until then, the authorized
                 // branch renders nothing.
                 if (UserMenu != null)
@@ -248,7 +249,7 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
                     __builder2.AddAttribute(58, "id", "MenuItem_Logout");
                     // The link itself goes nowhere. Navigation happens only in the click callback.
                     __builder2.AddAttribute(59, "href", "javascript:void(0)");
-                    __builder2.AddAttribute(60, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, BeginSignOut));
+                    __builder2.AddAttribute(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, BeginSignOut));
                     __builder2.AddMarkupContent(61, "<span class=\"lpx-menu-item-icon\"><i class=\"lpx-icon fa fa-power-off\"></i></span>\r\n\t\t\t\t\t\t\t\t");
                     __builder2.AddContent(62, L["Logout"]);
                     __builder2.CloseElement();
@@ -285,7 +286,7 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
                 }
             }
             ));
-            __builder.AddAttribute(81, "NotAuthorized", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.Authorization.AuthenticationState>)((context) => (__builder2) => {
+            __builder.AddAttribute(81, "NotAuthorized", (RenderFragment<AuthenticationState>)((context) => (__builder2) => {
                 // Anonymous visitors get only a login link to the account login route.
                 __builder2.AddMarkupContent(82, "<ul class=\"lpx-nav-menu\"><li class=\"outer-menu-item text-center\"><a class=\"btn\" href=\"/account/login\"><i class=\"bi bi-box-arrow-in-right\"></i></a></li></ul>");
             }
