@@ -141,62 +141,62 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
             InvokeAsync(StateHasChanged);
         }
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenComponent<AuthorizeView>(0);
-            __builder.AddAttribute(1, "Authorized", (RenderFragment<AuthenticationState>)((context) => (__builder2) => {
+            builder.OpenComponent<AuthorizeView>(0);
+            builder.AddAttribute(1, "Authorized", (RenderFragment<AuthenticationState>)((context) => (contentBuilder) => {
                 // UserMenu stays null until the first load completes. Until then, the authorized
                 // branch renders nothing.
                 if (UserMenu != null)
                 {
-                    __builder2.OpenElement(2, "div");
-                    __builder2.AddAttribute(3, "class", "lpx-context-menu");
-                    __builder2.AddAttribute(4, "data-lpx-context-menu", "user-context-menu");
-                    __builder2.OpenElement(5, "div");
-                    __builder2.AddAttribute(6, "class", "lpx-context-menu--header");
-                    __builder2.OpenElement(7, "div");
-                    __builder2.AddAttribute(8, "class", "lpx-user-ctx-header");
-                    __builder2.OpenElement(9, "div");
-                    __builder2.AddAttribute(10, "class", "lpx-user-ctx-img");
-                    __builder2.OpenElement(11, "div");
-                    __builder2.AddAttribute(12, "class", "lpx-avatar");
-                    __builder2.OpenElement(13, "img");
-                    __builder2.AddAttribute(14, "src", ProfileImageUrl);
-                    __builder2.AddAttribute(15, "class", "lpx-avatar-img");
-                    __builder2.AddAttribute(16, "alt", UserName);
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.AddMarkupContent(17, "\r\n\t\t\t\t\t\t");
-                    __builder2.OpenElement(18, "div");
-                    __builder2.AddAttribute(19, "class", "lpx-user-ctx-info");
-                    __builder2.OpenElement(20, "span");
-                    __builder2.AddAttribute(21, "class", "lpx-context-menu-user-name");
-                    __builder2.AddContent(22, UserFullName);
-                    __builder2.CloseElement();
+                    contentBuilder.OpenElement(2, "div");
+                    contentBuilder.AddAttribute(3, "class", "lpx-context-menu");
+                    contentBuilder.AddAttribute(4, "data-lpx-context-menu", "user-context-menu");
+                    contentBuilder.OpenElement(5, "div");
+                    contentBuilder.AddAttribute(6, "class", "lpx-context-menu--header");
+                    contentBuilder.OpenElement(7, "div");
+                    contentBuilder.AddAttribute(8, "class", "lpx-user-ctx-header");
+                    contentBuilder.OpenElement(9, "div");
+                    contentBuilder.AddAttribute(10, "class", "lpx-user-ctx-img");
+                    contentBuilder.OpenElement(11, "div");
+                    contentBuilder.AddAttribute(12, "class", "lpx-avatar");
+                    contentBuilder.OpenElement(13, "img");
+                    contentBuilder.AddAttribute(14, "src", ProfileImageUrl);
+                    contentBuilder.AddAttribute(15, "class", "lpx-avatar-img");
+                    contentBuilder.AddAttribute(16, "alt", UserName);
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.AddMarkupContent(17, "\r\n\t\t\t\t\t\t");
+                    contentBuilder.OpenElement(18, "div");
+                    contentBuilder.AddAttribute(19, "class", "lpx-user-ctx-info");
+                    contentBuilder.OpenElement(20, "span");
+                    contentBuilder.AddAttribute(21, "class", "lpx-context-menu-user-name");
+                    contentBuilder.AddContent(22, UserFullName);
+                    contentBuilder.CloseElement();
                     // This reads CurrentTenant directly rather than the cached TenantName. It
                     // therefore reflects the tenant at render time, and it is hidden on the host
                     // side, where no tenant is available.
                     if (CurrentTenant.IsAvailable)
                     {
-                        __builder2.OpenElement(23, "span");
-                        __builder2.AddAttribute(24, "class", "lpx-context-menu-user-tenant");
-                        __builder2.AddContent(25, CurrentTenant.Name);
-                        __builder2.CloseElement();
+                        contentBuilder.OpenElement(23, "span");
+                        contentBuilder.AddAttribute(24, "class", "lpx-context-menu-user-tenant");
+                        contentBuilder.AddContent(25, CurrentTenant.Name);
+                        contentBuilder.CloseElement();
                     }
-                    __builder2.OpenElement(26, "span");
-                    __builder2.AddAttribute(27, "class", "lpx-context-menu-user-email");
-                    __builder2.AddContent(28, UserEmail);
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.AddMarkupContent(29, "\r\n\r\n\t\t\t\t");
-                    __builder2.OpenElement(30, "div");
-                    __builder2.AddAttribute(31, "class", "lpx-user-ctx-body");
-                    __builder2.OpenElement(32, "ul");
-                    __builder2.AddAttribute(33, "class", "lpx-nav-menu");
-                    __builder2.AddAttribute(34, "id", "toolbar-body-routes");
+                    contentBuilder.OpenElement(26, "span");
+                    contentBuilder.AddAttribute(27, "class", "lpx-context-menu-user-email");
+                    contentBuilder.AddContent(28, UserEmail);
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.AddMarkupContent(29, "\r\n\r\n\t\t\t\t");
+                    contentBuilder.OpenElement(30, "div");
+                    contentBuilder.AddAttribute(31, "class", "lpx-user-ctx-body");
+                    contentBuilder.OpenElement(32, "ul");
+                    contentBuilder.AddAttribute(33, "class", "lpx-nav-menu");
+                    contentBuilder.AddAttribute(34, "id", "toolbar-body-routes");
                     foreach (var item in UserMenu.Items)
                     {
                         var componentType = item.GetComponentTypeOrDefault();
@@ -205,93 +205,93 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
                         // normal link markup.
                         if (componentType != null && typeof(ComponentBase).IsAssignableFrom(componentType))
                         {
-                            __builder2.OpenComponent<DynamicComponent>(35);
+                            contentBuilder.OpenComponent<DynamicComponent>(35);
                             // The dynamic component gets no parameters, so it must render from its
                             // own injected state.
-                            __builder2.AddComponentParameter(36, "Type", componentType);
-                            __builder2.CloseComponent();
+                            contentBuilder.AddComponentParameter(36, "Type", componentType);
+                            contentBuilder.CloseComponent();
                         }
                         else
                         {
-                            __builder2.OpenElement(37, "li");
+                            contentBuilder.OpenElement(37, "li");
                             // The item's CSS class is applied to both the li and the link. A null
                             // class leaves a trailing space, which is harmless in a class list.
-                            __builder2.AddAttribute(38, "class", "outer-menu-item " + item.CssClass);
-                            __builder2.AddAttribute(39, "id", item.ElementId);
-                            __builder2.OpenElement(40, "a");
-                            __builder2.AddAttribute(41, "class", "lpx-menu-item-link " + item.CssClass);
+                            contentBuilder.AddAttribute(38, "class", "outer-menu-item " + item.CssClass);
+                            contentBuilder.AddAttribute(39, "id", item.ElementId);
+                            contentBuilder.OpenElement(40, "a");
+                            contentBuilder.AddAttribute(41, "class", "lpx-menu-item-link " + item.CssClass);
                             // A leading "~" is stripped so that app-relative URLs become
                             // root-relative: "~/account/manage" becomes "/account/manage". A null
                             // Url passes through as null.
-                            __builder2.AddAttribute(42, "href", item.Url?.TrimStart('~'));
-                            __builder2.AddAttribute(43, "target", item.Target);
-                            __builder2.OpenElement(44, "span");
-                            __builder2.AddAttribute(45, "class", "lpx-menu-item-icon");
-                            __builder2.OpenElement(46, "i");
-                            __builder2.AddAttribute(47, "class", "lpx-icon " + item.Icon);
-                            __builder2.AddAttribute(48, "aria-hidden", "true");
-                            __builder2.CloseElement();
-                            __builder2.CloseElement();
-                            __builder2.AddMarkupContent(49, "\r\n\r\n\t\t\t\t\t\t\t\t\t\t");
-                            __builder2.OpenElement(50, "span");
-                            __builder2.AddAttribute(51, "class", "lpx-menu-item-text hidden-in-hover-trigger");
-                            __builder2.AddContent(52, item.DisplayName);
-                            __builder2.CloseElement();
-                            __builder2.CloseElement();
-                            __builder2.CloseElement();
+                            contentBuilder.AddAttribute(42, "href", item.Url?.TrimStart('~'));
+                            contentBuilder.AddAttribute(43, "target", item.Target);
+                            contentBuilder.OpenElement(44, "span");
+                            contentBuilder.AddAttribute(45, "class", "lpx-menu-item-icon");
+                            contentBuilder.OpenElement(46, "i");
+                            contentBuilder.AddAttribute(47, "class", "lpx-icon " + item.Icon);
+                            contentBuilder.AddAttribute(48, "aria-hidden", "true");
+                            contentBuilder.CloseElement();
+                            contentBuilder.CloseElement();
+                            contentBuilder.AddMarkupContent(49, "\r\n\r\n\t\t\t\t\t\t\t\t\t\t");
+                            contentBuilder.OpenElement(50, "span");
+                            contentBuilder.AddAttribute(51, "class", "lpx-menu-item-text hidden-in-hover-trigger");
+                            contentBuilder.AddContent(52, item.DisplayName);
+                            contentBuilder.CloseElement();
+                            contentBuilder.CloseElement();
+                            contentBuilder.CloseElement();
                         }
                     }
-                    __builder2.AddMarkupContent(53, "<div class=\"dropdown-divider\"></div>\r\n\r\n\t\t\t\t\t\t");
-                    __builder2.OpenElement(54, "div");
-                    __builder2.AddAttribute(55, "class", "outer-menu-item");
-                    __builder2.OpenElement(56, "a");
-                    __builder2.AddAttribute(57, "class", "lpx-menu-item-link");
-                    __builder2.AddAttribute(58, "id", "MenuItem_Logout");
+                    contentBuilder.AddMarkupContent(53, "<div class=\"dropdown-divider\"></div>\r\n\r\n\t\t\t\t\t\t");
+                    contentBuilder.OpenElement(54, "div");
+                    contentBuilder.AddAttribute(55, "class", "outer-menu-item");
+                    contentBuilder.OpenElement(56, "a");
+                    contentBuilder.AddAttribute(57, "class", "lpx-menu-item-link");
+                    contentBuilder.AddAttribute(58, "id", "MenuItem_Logout");
                     // The link itself goes nowhere. Navigation happens only in the click callback.
-                    __builder2.AddAttribute(59, "href", "javascript:void(0)");
-                    __builder2.AddAttribute(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, BeginSignOut));
-                    __builder2.AddMarkupContent(61, "<span class=\"lpx-menu-item-icon\"><i class=\"lpx-icon fa fa-power-off\"></i></span>\r\n\t\t\t\t\t\t\t\t");
-                    __builder2.AddContent(62, L["Logout"]);
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.OpenElement(63, "ul");
-                    __builder2.AddAttribute(64, "class", "lpx-nav-menu");
-                    __builder2.OpenElement(65, "li");
-                    __builder2.AddAttribute(66, "class", "outer-menu-item lpx-user-menu");
-                    __builder2.AddAttribute(67, "id", "userItem");
-                    __builder2.OpenElement(68, "a");
-                    __builder2.AddAttribute(69, "class", "lpx-menu-item-link");
+                    contentBuilder.AddAttribute(59, "href", "javascript:void(0)");
+                    contentBuilder.AddAttribute(60, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, BeginSignOut));
+                    contentBuilder.AddMarkupContent(61, "<span class=\"lpx-menu-item-icon\"><i class=\"lpx-icon fa fa-power-off\"></i></span>\r\n\t\t\t\t\t\t\t\t");
+                    contentBuilder.AddContent(62, L["Logout"]);
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.OpenElement(63, "ul");
+                    contentBuilder.AddAttribute(64, "class", "lpx-nav-menu");
+                    contentBuilder.OpenElement(65, "li");
+                    contentBuilder.AddAttribute(66, "class", "outer-menu-item lpx-user-menu");
+                    contentBuilder.AddAttribute(67, "id", "userItem");
+                    contentBuilder.OpenElement(68, "a");
+                    contentBuilder.AddAttribute(69, "class", "lpx-menu-item-link");
                     // The data-lpx-ctx-toggle value must match data-lpx-context-menu on the menu
                     // above for the theme script to pair them.
-                    __builder2.AddAttribute(70, "data-lpx-ctx-toggle", "user-context-menu");
-                    __builder2.OpenElement(71, "div");
-                    __builder2.AddAttribute(72, "class", "lpx-avatar");
-                    __builder2.OpenElement(73, "img");
-                    __builder2.AddAttribute(74, "class", "lpx-avatar-img");
-                    __builder2.AddAttribute(75, "src", ProfileImageUrl);
-                    __builder2.AddAttribute(76, "alt", UserName);
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.AddMarkupContent(77, "\r\n\t\t\t\t\t\t");
-                    __builder2.OpenElement(78, "span");
-                    __builder2.AddAttribute(79, "class", "lpx-menu-item-text");
-                    __builder2.AddContent(80, UserName);
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
-                    __builder2.CloseElement();
+                    contentBuilder.AddAttribute(70, "data-lpx-ctx-toggle", "user-context-menu");
+                    contentBuilder.OpenElement(71, "div");
+                    contentBuilder.AddAttribute(72, "class", "lpx-avatar");
+                    contentBuilder.OpenElement(73, "img");
+                    contentBuilder.AddAttribute(74, "class", "lpx-avatar-img");
+                    contentBuilder.AddAttribute(75, "src", ProfileImageUrl);
+                    contentBuilder.AddAttribute(76, "alt", UserName);
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.AddMarkupContent(77, "\r\n\t\t\t\t\t\t");
+                    contentBuilder.OpenElement(78, "span");
+                    contentBuilder.AddAttribute(79, "class", "lpx-menu-item-text");
+                    contentBuilder.AddContent(80, UserName);
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
+                    contentBuilder.CloseElement();
                 }
             }
             ));
-            __builder.AddAttribute(81, "NotAuthorized", (RenderFragment<AuthenticationState>)((context) => (__builder2) => {
+            builder.AddAttribute(81, "NotAuthorized", (RenderFragment<AuthenticationState>)((context) => (contentBuilder) => {
                 // Anonymous visitors get only a login link to the account login route.
-                __builder2.AddMarkupContent(82, "<ul class=\"lpx-nav-menu\"><li class=\"outer-menu-item text-center\"><a class=\"btn\" href=\"/account/login\"><i class=\"bi bi-box-arrow-in-right\"></i></a></li></ul>");
+                contentBuilder.AddMarkupContent(82, "<ul class=\"lpx-nav-menu\"><li class=\"outer-menu-item text-center\"><a class=\"btn\" href=\"/account/login\"><i class=\"bi bi-box-arrow-in-right\"></i></a></li></ul>");
             }
             ));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         }
 
         protected virtual void BeginSignOut()
