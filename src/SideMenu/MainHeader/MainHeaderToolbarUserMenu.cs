@@ -124,9 +124,8 @@ namespace Volo.Abp.AspNetCore.Components.MauiBlazor.LeptonXTheme.Components.Appl
             // value it already had.
             if (UserId.HasValue)
             {
-                RemoteServiceConfiguration remoteServiceConfiguration;
                 // The profile picture is served by the remote service configured under this name.
-                remoteServiceConfiguration = await RemoteServiceConfigurationProvider.GetConfigurationOrDefaultOrNullAsync("AbpAccountPublic");
+                var remoteServiceConfiguration = await RemoteServiceConfigurationProvider.GetConfigurationOrDefaultOrNullAsync("AbpAccountPublic");
                 // EnsureEndsWith adds a slash only when it is missing, so base URLs with and
                 // without a trailing slash give the same path. For example, a base of "x" and "x/"
                 // both become "x/api/account/profile-picture-file/" followed by the user id.
